@@ -63,6 +63,15 @@ namespace Kiln.Analyzers
             return Sets.Services.Contains(s) ? s : null;
         }
 
+        /// <summary>Whether the compilation references the assembly Kiln.Api.</summary>
+        internal static bool ReferencesKilnApi(this Compilation compilation)
+        {
+            foreach (AssemblyIdentity a in compilation.ReferencedAssemblyNames)
+                if (a.Name == "Kiln.Api")
+                    return true;
+            return false;
+        }
+
         /// <summary>[Kiln.TickThreadOnly] / [Kiln.AdvancedApi], declared in the
         /// Kiln or Kiln.Api namespace.</summary>
         internal static bool HasAttribute(ISymbol s, string name)

@@ -19,3 +19,15 @@ readonly struct ThreadContext(ThreadKind kind, string where)
     public static readonly ThreadContext Unknown = new(ThreadKind.Unknown, "");
     public static readonly ThreadContext Continue = new(ThreadKind.Continue, "");
 }
+
+/// <summary>Where code runs: <see cref="Continue"/> is where its enclosing code runs, <see cref="Off"/> a thread the game
+/// does not own.</summary>
+enum ThreadKind
+{
+    Unknown,
+    Continue,
+    Tick,
+    Game,
+    Main,
+    Off,
+}

@@ -35,8 +35,8 @@ namespace Kiln.Analyzers
                 if (!compilation.Compilation.ReferencesKilnApi()) return;
 
                 // Built once per compilation and shared by every callback, which run concurrently.
-                var cache = new KilnApis.Cache(compilation.Compilation);
-                var classifier = new ThreadClassifier(cache);
+                var cache = new KilnApis.Cache();
+                var classifier = new ThreadClassifier(compilation.Compilation);
 
                 // any direct use of a member marked `[RequiresTickThread]` - a call, a constructor, a
                 // property read or write, an event add or remove - is checked where it's written.

@@ -363,6 +363,14 @@ namespace Kiln.GameIds
             TryParse(path) ?? new List<FieldPathToken>();
     }
 
+    /// What FieldIndex.Check makes of a path.
+    enum PathVerdict
+    {
+        Ok,
+        Unknown,
+        UnknownConfig,
+    }
+
     readonly struct PathResult
     {
         public PathResult(PathVerdict verdict, string what = null, string suggestion = null, FieldRow row = null)

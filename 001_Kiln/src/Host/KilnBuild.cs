@@ -75,7 +75,7 @@ internal sealed record KilnBuild(string Version, string Created) {
         var (w, b) = Split(other.Version);
         // Release versions decide first; commit times and date suffixes only break a tie between
         // builds of one release.
-        var order = v.CompareTo(w);
+        var order = v.ComparePrecedenceTo(w);
         // Both commit times must be known; if either is null, an eight-digit date suffix on both
         // is the fallback, otherwise neither is newer.
         return order != 0
