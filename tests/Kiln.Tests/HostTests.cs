@@ -29,13 +29,6 @@ public class KilnBuildTests
         Assert.True(KilnBuild.From("0.1.0+20260725", null).IsNewerThan(KilnBuild.From("0.1.0+20260724.x", "2026-07-25T00:00:00Z")));
         Assert.False(KilnBuild.From("0.1.0+abcdef12", null).IsNewerThan(KilnBuild.From("0.1.0+20260724", null)));
     }
-
-    [Fact]
-    public void OfReadsTheStampedMetadata()
-    {
-        var build = KilnBuild.Of(typeof(KilnBuild).Assembly);
-        Assert.Equal("0.1.0", build.Version);
-    }
 }
 
 public class NewerRuntimeTests
@@ -69,5 +62,40 @@ public class NewerRuntimeTests
             NewerRuntime.Explain("Mod.dll", "Kiln.X", "0.1.0", KilnBuild.From("0.2.0", null)));
         Assert.DoesNotContain("built against", NewerRuntime.Explain("Mod.dll", "Kiln.X", "0.1.0", KilnBuild.From("0.1.0", null)));
         Assert.DoesNotContain("built against", NewerRuntime.Explain("Mod.dll", "Kiln.X", "0.1.0", null));
+    }
+}
+
+public sealed class HostStartTests : IDisposable
+{
+    readonly string _dir = Directory.CreateTempSubdirectory("kiln-host").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    static (int Exit, string Output) Run(params string[] args)
+    {
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try {
+            return ((int)typeof(KilnBuild).Assembly.EntryPoint!.Invoke(null, [args])!, output.ToString());
+        } finally {
+            Console.SetOut(console);
+        }
+    }
+
+    [Fact]
+    public void StartExplainsAMissingKilnAssemblyAndPassesAModThatLoads()
+    {
+        var service = Roslyn.Compile("Kiln.Combat", "namespace Kiln.Combat; public class Fighter { }");
+        var broken = Roslyn.Compile("BrokenMod", "[assembly: System.Reflection.AssemblyMetadata(\"Kiln.Build\", \"9.0.0\")] public class Brawler : Kiln.Combat.Fighter { }",
+            service.ToMetadataReference());
+        var (exit, output) = Run(Roslyn.Emit(broken, _dir));
+        Assert.Equal(1, exit);
+        Assert.Contains("BrokenMod.dll: built against Kiln 9.0.0 (runtime 0.1.0)", output);
+        Assert.Contains("BrokenMod.dll: built against a newer Kiln than runtime 0.1.0", output);
+        Assert.Contains("BrokenMod.dll needs a newer Kiln runtime (it uses Kiln.Combat.dll, which runtime 0.1.0 doesn't have; it was built against 9.0.0)", output);
+
+        (exit, output) = Run(Roslyn.Emit(Roslyn.Compile("GoodMod", "public class Quiet { }"), _dir));
+        Assert.Equal((0, "GoodMod.dll: carries no Kiln build (runtime 0.1.0)\n"), (exit, output.ReplaceLineEndings("\n")));
     }
 }

@@ -1,0 +1,84 @@
+// Stand-in for the Kiln mod API that the Kiln runtime inside the game provides. It holds only the types and members
+// that the analyzers look for by name, that the generated field paths name and that the examples call; the game and
+// its runtime are not here, so the bodies do the plainest thing: work runs at once, content values live in memory.
+
+using System.Runtime.CompilerServices;
+
+namespace Kiln;
+
+/// <summary>A mod: the runtime calls OnLoad and OnUnload on the tick thread.</summary>
+public abstract class Mod
+{
+    public ModContext Context { get; } = new();
+
+    public virtual void OnLoad() { }
+
+    public virtual void OnUnload() { }
+}
+
+public sealed class ModContext
+{
+    public Scheduler Scheduler { get; } = new();
+}
+
+public sealed class Scheduler
+{
+    /// <summary>Runs the work on the tick thread.</summary>
+    public void Post(Action work) => work();
+
+    /// <summary>Continues on the tick thread, at the next tick.</summary>
+    public NextTickAwaitable NextTick() => default;
+
+    public readonly struct NextTickAwaitable : INotifyCompletion
+    {
+        public NextTickAwaitable GetAwaiter() => this;
+
+        public bool IsCompleted => true;
+
+        public void OnCompleted(Action continuation) => continuation();
+
+        public void GetResult() { }
+    }
+}
+
+public static class Events
+{
+    /// <summary>Calls the handler, on the tick thread, each time the named event happens.</summary>
+    public static void On(string name, Action handler) { }
+}
+
+/// <summary>Marks an event-bus handler; it runs on the tick thread.</summary>
+[AttributeUsage(AttributeTargets.Method)]
+public sealed class SubscribeAttribute : Attribute { }
+
+/// <summary>Marks an API that throws unless it is called on the tick thread.</summary>
+[AttributeUsage(AttributeTargets.All)]
+public sealed class TickThreadOnlyAttribute : Attribute { }
+
+/// <summary>Marks an API a mod may use only when it declares itself advanced.</summary>
+[AttributeUsage(AttributeTargets.All)]
+public sealed class AdvancedApiAttribute : Attribute { }
+
+public static class Chat
+{
+    public static void Broadcast(string text) => Console.WriteLine(text);
+}
+
+public static class Symbols
+{
+    /// <summary>The address of a game symbol; none are known here.</summary>
+    public static nuint Find(string name) => 0;
+}
+
+public readonly record struct WorldPosition(double X, double Y, double Z);
+
+public sealed class SpawnOptions { }
+
+public static class Spawn
+{
+    static int _spawned;
+
+    /// <summary>Spawns an entity; the task is already completed when it returns.</summary>
+    public static Task<int> Entity(string name, WorldPosition at, float yaw = 0, SpawnOptions? options = null)
+        => Task.FromResult(Interlocked.Increment(ref _spawned));
+}
