@@ -11,8 +11,8 @@ using Microsoft.CodeAnalysis.Operations;
 namespace Kiln.Analyzers;
 
 /// <summary>
-/// A call that blocks the calling thread is reported when it runs on the game or main
-/// thread. Blocking calls are found by matching the BCL surface: Task(.Generic).Result,
+/// A call that blocks the calling thread is reported when it runs on the tick, game or
+/// main thread. Blocking calls are found by matching the BCL surface: Task(.Generic).Result,
 /// ValueTask.Result, Task.Wait/WaitAll/WaitAny, GetAwaiter().GetResult(),
 /// Thread.Sleep/Join, WaitHandle.WaitOne/WaitAll/WaitAny, Wait() on SemaphoreSlim,
 /// CountdownEvent, ManualResetEventSlim and Monitor, Barrier.SignalAndWait,
@@ -66,9 +66,9 @@ public sealed class BlockingAnalyzer : DiagnosticAnalyzer
         // already completed here.
         if (receiver != null && AwaitedBefore(receiver, node, ctx.Operation.SemanticModel)) return;
         var inner = classifier.Classify(node, ctx.Operation.SemanticModel, ctx.CancellationToken);
-        // Blocking is only reported on the game or main thread; other thread kinds and unknown
-        // contexts are ignored.
-        if (inner.Kind is not (ThreadKind.Game or ThreadKind.Main)) return;
+        // Blocking is only reported on the tick, game or main thread; other thread kinds and
+        // unknown contexts are ignored.
+        if (inner.Kind is not (ThreadKind.Tick or ThreadKind.Game or ThreadKind.Main)) return;
         // The fix key is attached only where an await can be written: inside an async
         // function and outside lock, unsafe and query expressions.
         var props = ImmutableDictionary<string, string>.Empty;

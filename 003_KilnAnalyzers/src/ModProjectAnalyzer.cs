@@ -38,11 +38,13 @@ public sealed partial class ModProjectAnalyzer : DiagnosticAnalyzer
                 ISymbol? member = ctx.Operation is IMethodReferenceOperation reference
                     ? reference.Method
                     : TickThreadAnalyzer.Member(ctx.Operation);
-                // A reference that resolves to no member is skipped rather than reported.
-                if (member is null || !cache.RequiresAdvanced(member)) return;
+                // A reference that resolves to no member is skipped rather than reported, and so is
+                // every use in a mod that opts in.
+                if (advanced == true || member is null || !cache.RequiresAdvanced(member)) return;
                 ctx.ReportDiagnostic(Diagnostic.Create(Descriptors.AdvancedApi, ctx.Operation.Syntax.GetLocation(),
                     Syntax.Display(member)));
-            }, OperationKind.MethodReference);
+            }, OperationKind.MethodReference, OperationKind.Invocation, OperationKind.ObjectCreation,
+               OperationKind.PropertyReference, OperationKind.EventAssignment);
 
             // An explicit advanced=true skips the service check; false or unset (null) still runs
             // it.

@@ -1,0 +1,207 @@
+using Kiln.Analyzers;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.Diagnostics;
+
+namespace Kiln.Tests;
+
+public class AnalyzerTests
+{
+    const string Usings = "using System; using System.Threading; using System.Threading.Tasks; using Kiln;\n";
+
+    /// <summary>The analyzer's diagnostics as "id:line", lines counted from the first after the usings.</summary>
+    static string Report(DiagnosticAnalyzer analyzer, string source, Dictionary<string, string> files = null,
+        Dictionary<string, string> properties = null, params MetadataReference[] references) =>
+        string.Join(" ", Roslyn.Analyze(analyzer, Usings + source, files, properties, references)
+            .OrderBy(d => d.Location.SourceSpan.Start)
+            .Select(d => d.Id + ":" + d.Location.GetLineSpan().StartLinePosition.Line));
+
+    static string Fixed(string source, string id) => Roslyn.Fix(Usings + source, id)[Usings.Length..];
+
+    [Fact]
+    public void TickThreadApiOffTheTickThreadIsReportedAndPosted()
+    {
+        const string source = """
+            class M : Mod
+            {
+                public override void OnLoad() => Task.Run(() => Chat.Broadcast("hi"));
+            }
+            """;
+        Assert.Equal("KILN101:3", Report(new TickThreadAnalyzer(), source));
+        Assert.Contains("Task.Run(() => Context.Scheduler.Post(() => Chat.Broadcast(\"hi\")))", Fixed(source, "KILN101"));
+    }
+
+    [Fact]
+    public void ThreadClassifierFollowsGuardsAwaitsHandlersAndTimers()
+    {
+        const string source = """
+            class M : Mod
+            {
+                static bool IsTickThread => false;
+                System.Timers.Timer _timer = new();
+                public override void OnLoad()
+                {
+                    Task.Run(() => { if (IsTickThread) Chat.Broadcast("guarded"); });
+                    Events.On("tick", () => Thread.Sleep(5));
+                    _timer.Elapsed += (s, e) => Chat.Broadcast("timer");
+                }
+                async Task Work()
+                {
+                    await Task.Delay(1).ConfigureAwait(false);
+                    Chat.Broadcast("pool");
+                    await Context.Scheduler.NextTick();
+                    Chat.Broadcast("tick");
+                }
+                [Subscribe] void OnEvent() => Task.Delay(1).Wait();
+            }
+            """;
+        Assert.Equal("KILN101:9 KILN101:14", Report(new TickThreadAnalyzer(), source));
+        Assert.Equal("KILN105:8 KILN105:18", Report(new BlockingAnalyzer(), source));
+    }
+
+    [Fact]
+    public void AsyncVoidIsReportedAndReturnsTask()
+    {
+        const string source = """
+            class M : Mod
+            {
+                async void Later() => await Task.Delay(1);
+            }
+            """;
+        Assert.Equal("KILN102:3", Report(new AsyncVoidAnalyzer(), source));
+        Assert.Contains("async Task Later()", Fixed(source, "KILN102"));
+    }
+
+    [Fact]
+    public void AsyncVoidFixIsOfferedOnlyForAPlainMethodNothingHoldsAsADelegate()
+    {
+        const string source = """
+            class M : Mod
+            {
+                public override async void OnLoad() { await Task.Delay(1); Events.On("e", Held); }
+                async void Held() => await Task.Delay(1);
+                [Subscribe] async void OnEvent() => await Task.Delay(1);
+                async void Plain() => await Task.Delay(1);
+            }
+            """;
+        var fixable = Roslyn.Analyze(new AsyncVoidAnalyzer(), Usings + source)
+            .Select(d => d.Properties.ContainsKey(AsyncVoidAnalyzer.FixKey));
+        Assert.Equal([false, false, false, true], fixable);
+    }
+
+    [Fact]
+    public void ProcessWideEventIsReportedAndRemovedInOnUnload()
+    {
+        const string source = """
+            class M : Mod
+            {
+                public override void OnLoad() => AppDomain.CurrentDomain.ProcessExit += Handler;
+                void Handler(object sender, EventArgs e) { }
+            }
+            """;
+        Assert.Equal("KILN103:3", Report(new ProcessWideAnalyzer(), source));
+        Assert.Contains("public override void OnUnload()\n    {\n        AppDomain.CurrentDomain.ProcessExit -= Handler;\n    }",
+            Fixed(source, "KILN103").ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
+    public void ModObjectInAnotherAssemblysStaticIsReported()
+    {
+        var other = Roslyn.Compile("Other", "public static class Registry { public static object Last; }");
+        const string source = """
+            class M : Mod
+            {
+                public override void OnLoad() => Registry.Last = this;
+            }
+            """;
+        Assert.Equal("KILN104:3", Report(new ProcessWideAnalyzer(), source, references: other.ToMetadataReference()));
+    }
+
+    [Fact]
+    public void ProcessWideStateReleasedInTheTypeIsNotReported()
+    {
+        const string source = """
+            using System.Runtime.InteropServices;
+            class Removes : Mod
+            {
+                public override void OnLoad() => AppDomain.CurrentDomain.ProcessExit += Handler;
+                public override void OnUnload() => AppDomain.CurrentDomain.ProcessExit -= Handler;
+                void Handler(object sender, EventArgs e) { }
+            }
+            class Weak : Mod { public override void OnLoad() => GCHandle.Alloc(this, GCHandleType.Weak); }
+            class Frees : Mod
+            {
+                GCHandle _handle;
+                public override void OnLoad() => _handle = GCHandle.Alloc(this);
+                public override void OnUnload() => _handle.Free();
+            }
+            class Keeps : Mod { public override void OnLoad() => GCHandle.Alloc(this); }
+            """;
+        Assert.Equal("KILN104:15", Report(new ProcessWideAnalyzer(), source));
+    }
+
+    [Fact]
+    public void BlockingCallOnTheTickThreadIsReported()
+    {
+        const string source = """
+            class M : Mod
+            {
+                public override void OnLoad() => Console.WriteLine(Task.Run(() => 1).Result);
+            }
+            """;
+        Assert.Equal("KILN105:3", Report(new BlockingAnalyzer(), source));
+    }
+
+    [Fact]
+    public void BlockingExemptsCompletedAndAwaitedTasksAndPollsAndKeysTheFixWhereAnAwaitCanGo()
+    {
+        const string source = """
+            class M : Mod
+            {
+                public override void OnLoad()
+                {
+                    var spawned = Spawn.Entity("wolf", default);
+                    Console.WriteLine(spawned.Result + Task.FromResult(2).Result);
+                    Thread.Sleep(0);
+                }
+                [Subscribe]
+                async void OnEvent()
+                {
+                    var t = Task.Run(() => 1);
+                    await t;
+                    Console.WriteLine(t.Result + Task.Run(() => 2).Result);
+                    lock (this) Thread.Sleep(5);
+                }
+            }
+            """;
+        var reported = Roslyn.Analyze(new BlockingAnalyzer(), Usings + source);
+        Assert.Equal(["awaitResult", null], reported.Select(d => d.Properties.GetValueOrDefault(BlockingAnalyzer.FixKey)));
+    }
+
+    const string AdvancedUse = "class M : Mod { public override void OnLoad() => Symbols.Find(\"x\"); }";
+
+    static Dictionary<string, string> Manifest(string json) => new() { ["/mod/kiln.mod.json"] = json };
+
+    [Fact]
+    public void AdvancedApiWithoutOptInIsReported()
+    {
+        Assert.Equal("KILN107:1", Report(new ModProjectAnalyzer(), AdvancedUse));
+        Assert.Equal("", Report(new ModProjectAnalyzer(), AdvancedUse, properties: new() { ["KilnAdvanced"] = "True" }));
+    }
+
+    [Fact]
+    public void KilnModJsonAdvancedWinsOverKilnAdvanced()
+    {
+        Assert.Equal("KILN107:1", Report(new ModProjectAnalyzer(), AdvancedUse, Manifest("{ \"id\": \"m\" }"), new() { ["KilnAdvanced"] = "true" }));
+        Assert.Equal("", Report(new ModProjectAnalyzer(), AdvancedUse, Manifest("{ \"advanced\" : true }"), new() { ["KilnAdvanced"] = "false" }));
+    }
+
+    [Fact]
+    public void ServiceMissingFromKilnServicesIsReported()
+    {
+        var combat = Roslyn.Compile("Kiln.Combat", "namespace Kiln; public static class Combat { public static void Heal(int amount) { } }");
+        const string source = "class M : Mod { public override void OnLoad() => Combat.Heal(1); }";
+        Assert.Equal("KILN108:1", Report(new ModProjectAnalyzer(), source, references: combat.ToMetadataReference()));
+        Assert.Equal("", Report(new ModProjectAnalyzer(), source, new() { ["/obj/kiln.services"] = "Chat;COMBAT\nUi" },
+            references: combat.ToMetadataReference()));
+    }
+}
