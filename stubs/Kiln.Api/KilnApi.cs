@@ -82,3 +82,68 @@ public static class Spawn
     public static Task<int> Entity(string name, WorldPosition at, float yaw = 0, SpawnOptions? options = null)
         => Task.FromResult(Interlocked.Increment(ref _spawned));
 }
+
+/// <summary>A typed field of a content section, as the generated GameFields name it.</summary>
+public readonly record struct Field<T>(string Section, string Path)
+{
+    public override string ToString() => Path;
+}
+
+/// <summary>A field a mod may read but not write: an identity field or a name.</summary>
+public readonly record struct ReadOnlyField<T>(string Section, string Path)
+{
+    public override string ToString() => Path;
+}
+
+public static class FieldPath
+{
+    /// <summary>The path of a list's element; a list of fixed length has only that many.</summary>
+    public static string Element(string path, int index, int count) =>
+        count > 0 && (index < 0 || index >= count)
+            ? throw new ArgumentOutOfRangeException(nameof(index), $"{path} has {count} entries")
+            : $"{path}[{index}]";
+}
+
+/// <summary>The game's content, a registry a section.</summary>
+public static class Content
+{
+    public static ContentRegistry Items { get; } = new("items");
+}
+
+public sealed class ContentRegistry(string section)
+{
+    readonly Dictionary<string, ContentEntry> _entries = [];
+
+    public ContentEntry Get(string id) => _entries.TryGetValue(id, out var entry) ? entry : _entries[id] = new();
+
+    /// <summary>A field of every entry of this registry.</summary>
+    public Field<System.Text.Json.Nodes.JsonNode?> Field(string path) => new(section, path);
+}
+
+/// <summary>One content entry's fields by path; the game's own values are not here, so each starts unset.</summary>
+public sealed class ContentEntry
+{
+    readonly Dictionary<string, object?> _values = [];
+
+    public object? Get(string path) => _values.GetValueOrDefault(path);
+
+    public double GetNumber(string path) => Convert.ToDouble(Get(path) ?? 0.0);
+
+    public string? GetRef(string path) => Get(path) as string;
+
+    public object? Original(string path) => null;
+
+    public void Reset(string path) => _values.Remove(path);
+
+    public void Set(string path, int value) => _values[path] = value;
+
+    public void Set(string path, double value) => _values[path] = value;
+
+    public void Set(string path, string value) => _values[path] = value;
+
+    public void Set<T>(Field<T> field, T value) => _values[field.Path] = value;
+
+    public void SetRef(string path, string name, bool optional = false) => _values[path] = name;
+
+    public void SetRefJson(string path, string json, bool optional = false) => _values[path] = json;
+}

@@ -28,7 +28,7 @@ static class Roslyn
     {
         var compilation = Compile("Mod", source, references);
         Assert.Empty(compilation.GetDiagnostics().Where(d => d.Severity == DiagnosticSeverity.Error));
-        var options = new AnalyzerOptions([.. (files ?? []).Select(f => (AdditionalText)new File(f.Key, f.Value))],
+        var options = new AnalyzerOptions([.. (files ?? []).Select(f => (AdditionalText)new AdditionalFile(f.Key, f.Value))],
             new Options(properties ?? []));
         return compilation.WithAnalyzers([analyzer], options).GetAnalyzerDiagnosticsAsync().Result;
     }
@@ -44,7 +44,7 @@ static class Roslyn
         return Fixes.Fix(document, id, analyzer == null ? Fixes.KilnAnalyzers : [analyzer]).Result;
     }
 
-    sealed class File(string path, string text) : AdditionalText
+    internal sealed class AdditionalFile(string path, string text) : AdditionalText
     {
         public override string Path => path;
 
