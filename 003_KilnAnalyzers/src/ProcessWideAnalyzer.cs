@@ -197,7 +197,7 @@ public sealed class ProcessWideAnalyzer : DiagnosticAnalyzer
         "Add", "TryAdd", "AddOrUpdate", "GetOrAdd", "Insert", "Push", "Enqueue", "Set", "TryUpdate", "AddRange", "AddFirst", "AddLast"
     };
 
-    static bool TypeCalls(OperationAnalysisContext ctx, string method)
+    internal static bool TypeCalls(OperationAnalysisContext ctx, string method)
     {
         if (ctx.ContainingSymbol.ContainingType is not { } type) return false;
         foreach (var (node, _) in Syntax.Declarations(type, ctx.Compilation, ctx.CancellationToken))

@@ -205,3 +205,33 @@ public class AnalyzerTests
             references: combat.ToMetadataReference()));
     }
 }
+
+public class UnreleasedAnalyzerTests
+{
+    const string Usings = "using System; using Kiln;\n";
+
+    static IEnumerable<string> Messages(string source, params MetadataReference[] references) =>
+        Roslyn.Analyze(new UnreleasedAnalyzer(), Usings + source, references: references).Select(d => d.GetMessage());
+
+    const string Timer = """
+        class M : Mod
+        {
+            System.Timers.Timer _timer;
+            public override void OnLoad() { _timer = new System.Timers.Timer(1000); _timer.Start(); }
+        """;
+
+    [Fact]
+    public void ATimerStartedInOnLoadIsReportedUntilOnUnloadDisposesIt()
+    {
+        Assert.StartsWith("new Timer is not released", Assert.Single(Messages(Timer + "}")));
+        Assert.Empty(Messages(Timer + "    public override void OnUnload() => _timer.Dispose();\n}"));
+    }
+
+    [Fact]
+    public void AnOutsideSubscriptionIsReported()
+    {
+        var feed = Roslyn.Compile("Feed", "using System; public class Feed { public IDisposable Subscribe(Action handler) => null; }", []);
+        const string source = "class M : Mod { public override void OnLoad() => new Feed().Subscribe(() => { }); }";
+        Assert.StartsWith("Feed.Subscribe is not released", Assert.Single(Messages(source, feed.ToMetadataReference())));
+    }
+}
