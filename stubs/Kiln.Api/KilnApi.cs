@@ -147,3 +147,51 @@ public sealed class ContentEntry
 
     public void SetRefJson(string path, string json, bool optional = false) => _values[path] = json;
 }
+
+/// <summary>The levels a block needs on clients: 0 none, 1 Kiln, 2 the mod itself.</summary>
+[AttributeUsage(AttributeTargets.Class)]
+public sealed class BlockClientsAttribute(int level) : Attribute
+{
+    public int Level => level;
+}
+
+/// <summary>A block whose property is set to a value the pattern matches names the mod's own files.</summary>
+[AttributeUsage(AttributeTargets.Property)]
+public sealed class ClientsModWhenAttribute(string pattern) : Attribute
+{
+    public string Pattern => pattern;
+}
+
+public abstract class Block { }
+
+public sealed class ItemBlock : Block
+{
+    [ClientsModWhen(@"\.png$")]
+    public string? Icon { get; set; }
+
+    public StatusRef? OnUse { get; set; }
+}
+
+[BlockClients(1)]
+public sealed class StatusBlock : Block
+{
+    public ItemRef? Cure { get; set; }
+}
+
+/// <summary>An item block by its name.</summary>
+public readonly record struct ItemRef(string Name)
+{
+    public static implicit operator ItemRef(string name) => new(name);
+}
+
+/// <summary>A status block by its name.</summary>
+public readonly record struct StatusRef(string Name)
+{
+    public static implicit operator StatusRef(string name) => new(name);
+}
+
+public static class Blocks
+{
+    /// <summary>Defines the mod's block under its name; the runtime loads it with the mod.</summary>
+    public static T Define<T>(string name, T block) where T : Block => block;
+}

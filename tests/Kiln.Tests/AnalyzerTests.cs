@@ -235,3 +235,55 @@ public class UnreleasedAnalyzerTests
         Assert.StartsWith("Feed.Subscribe is not released", Assert.Single(Messages(source, feed.ToMetadataReference())));
     }
 }
+
+public class BlockAnalyzerTests
+{
+    static List<string> Messages(string body, Dictionary<string, string> files = null, Dictionary<string, string> properties = null) =>
+        Roslyn.Analyze(new BlockAnalyzer(), "using Kiln;\nclass M : Mod { public override void OnLoad() {\n" + body + "\n} }", files, properties)
+            .Select(d => d.Id + " " + d.GetMessage()).ToList();
+
+    [Fact]
+    public void BadAndDuplicateNamesAreReported()
+    {
+        Assert.Equal(["KILN110 'bad name!' is no block name: a name takes letters, digits, '-', '_' and '.'", "KILN110 'sword' is defined twice by this mod"],
+            Messages("Blocks.Define(\"bad name!\", new ItemBlock()); Blocks.Define(\"sword\", new ItemBlock()); Blocks.Define(\"sword\", new ItemBlock());"));
+    }
+
+    [Fact]
+    public void NamesOfMissingOrWrongKindBlocksAreReported()
+    {
+        Assert.Equal(["KILN111 'burning' is a status, not an item", "KILN111 'missing' names no block this mod defines; it takes a status"], Messages("""
+            Blocks.Define("burning", new StatusBlock { Cure = "burning" });
+            Blocks.Define("sword", new ItemBlock { OnUse = "missing" });
+            """));
+    }
+
+    [Fact]
+    public void ClientsBelowWhatTheBlocksNeedAreReported()
+    {
+        const string body = "Blocks.Define(\"sword\", new ItemBlock { Icon = \"sword.png\" });";
+        Assert.Equal(["KILN112 'sword' needs clients \"kiln\", but the mod declares \"none\"",
+            "KILN112 this Icon names the mod's own files, which needs clients \"mod\", but the mod declares \"none\""],
+            Messages(body, new() { ["/mod/kiln.mod.json"] = "{ \"clients\": \"none\" }" }, new() { ["KilnClients"] = "mod" }));
+        Assert.Equal(["KILN112 this Icon names the mod's own files, which needs clients \"mod\", but the mod declares \"kiln\""],
+            Messages(body, properties: new() { ["KilnClients"] = "kiln" }));
+        Assert.Empty(Messages(body));
+    }
+
+    [Fact]
+    public void OtherModsFileBlocksItemsByExclusionAndIBlockRefHandles()
+    {
+        var messages = Messages("""
+            Blocks.Define("axe", new WeaponBlock());
+            Blocks.Define("sword", new ItemBlock { OnUse = "frost" });
+            ItemRef axe = "axe", other = "other-mod:bow";
+            BuffRef buff = "sword";
+            } }
+            class WeaponBlock : Block { }
+            interface IBlockRef<T> { }
+            struct BuffRef : IBlockRef<StatusBlock> { public static implicit operator BuffRef(string name) => default; }
+            class N { void F() {
+            """, new() { ["/mod/blocks/statuses.json"] = "{ \"statuses\": { \"frost\": { } } }" });
+        Assert.Equal(["KILN111 'sword' is an item, not a status"], messages);
+    }
+}
