@@ -71,7 +71,7 @@ public sealed class HostStartTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    static (int Exit, string Output) Run(params string[] args)
+    internal static (int Exit, string Output) Run(params string[] args)
     {
         var output = new StringWriter();
         var console = Console.Out;
@@ -97,5 +97,25 @@ public sealed class HostStartTests : IDisposable
 
         (exit, output) = Run(Roslyn.Emit(Roslyn.Compile("GoodMod", "public class Quiet { }"), _dir));
         Assert.Equal((0, "GoodMod.dll: carries no Kiln build (runtime 0.1.0)\n"), (exit, output.ReplaceLineEndings("\n")));
+    }
+}
+
+public class ExampleModTests
+{
+    [Fact]
+    public void ExampleModBuildStampsTheModAndCompilesTheGeneratedPaths()
+    {
+        // The example's output folder, as this project's is: bin/<configuration>/net10.0.
+        var project = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../.."));
+        var dir = Path.Combine(project, "../../examples/ExampleMod", Path.GetRelativePath(project, AppContext.BaseDirectory));
+        var (exit, output) = HostStartTests.Run(Path.Combine(dir, "ExampleMod.dll"));
+        Assert.Equal((0, "ExampleMod.dll: built against Kiln 0.1.0 (runtime 0.1.0)\n"), (exit, output.ReplaceLineEndings("\n")));
+
+        var mod = AppDomain.CurrentDomain.GetAssemblies().Single(a => a.GetName().Name == "ExampleMod");
+        Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\dZ$", KilnBuild.Of(mod).Created);
+        Assert.NotNull(mod.GetType("Kiln.GameIds.GameFields+Items", throwOnError: true));
+        var stamp = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "kiln.gametypes.json"))).RootElement;
+        var fields = stamp.GetProperty("types").GetProperty("Kiln.Game.Player").GetProperty("fields");
+        Assert.Equal(["Heal"], fields.EnumerateObject().Select(f => f.Name));
     }
 }
