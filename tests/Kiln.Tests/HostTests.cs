@@ -65,6 +65,8 @@ public class NewerRuntimeTests
     }
 }
 
+// The start writes to the console, which the tests of this collection take in turns.
+[Collection(nameof(Console))]
 public sealed class HostStartTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("kiln-host").FullName;
@@ -100,6 +102,7 @@ public sealed class HostStartTests : IDisposable
     }
 }
 
+[Collection(nameof(Console))]
 public class ExampleModTests
 {
     [Fact]
