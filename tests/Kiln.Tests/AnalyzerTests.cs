@@ -12,7 +12,6 @@ public class AnalyzerTests
     static string Report(DiagnosticAnalyzer analyzer, string source, Dictionary<string, string> files = null,
         Dictionary<string, string> properties = null, params MetadataReference[] references) =>
         string.Join(" ", Roslyn.Analyze(analyzer, Usings + source, files, properties, references)
-            .OrderBy(d => d.Location.SourceSpan.Start)
             .Select(d => d.Id + ":" + d.Location.GetLineSpan().StartLinePosition.Line));
 
     static string Fixed(string source, string id) => Roslyn.Fix(Usings + source, id)[Usings.Length..];

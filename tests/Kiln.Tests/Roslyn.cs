@@ -22,7 +22,7 @@ static class Roslyn
         return path;
     }
 
-    /// <summary>The analyzer's diagnostics on a mod that compiles, given its additional files and build properties.</summary>
+    /// <summary>The analyzer's diagnostics on a mod that compiles, given its additional files and build properties, in source order.</summary>
     public static ImmutableArray<Diagnostic> Analyze(DiagnosticAnalyzer analyzer, string source, Dictionary<string, string> files = null,
         Dictionary<string, string> properties = null, params MetadataReference[] references)
     {
@@ -30,7 +30,8 @@ static class Roslyn
         Assert.Empty(compilation.GetDiagnostics().Where(d => d.Severity == DiagnosticSeverity.Error));
         var options = new AnalyzerOptions([.. (files ?? []).Select(f => (AdditionalText)new AdditionalFile(f.Key, f.Value))],
             new Options(properties ?? []));
-        return compilation.WithAnalyzers([analyzer], options).GetAnalyzerDiagnosticsAsync().Result;
+        // In source order: concurrent analysis reports in any order.
+        return [.. compilation.WithAnalyzers([analyzer], options).GetAnalyzerDiagnosticsAsync().Result.OrderBy(d => d.Location.SourceSpan.Start)];
     }
 
     /// <summary>The source after the first fix for the first diagnostic of that id, as ApplyFix applies it.</summary>
