@@ -115,7 +115,10 @@ public sealed class BlockAnalyzer : DiagnosticAnalyzer
             if (!string.Equals(Path.GetExtension(file.Path), ".json", StringComparison.OrdinalIgnoreCase)
                 || !string.Equals(Path.GetFileName(Path.GetDirectoryName(file.Path)), "blocks", StringComparison.Ordinal)
                 || file.GetText(ct)?.ToString() is not { } text) continue;
-            if (new JsonReader(text).ReadDocument() is not Dictionary<string, object> root) continue;
+            Dictionary<string, object>? root;
+            try { root = new JsonReader(text).ReadDocument() as Dictionary<string, object>; }
+            catch (FormatException) { continue; } // a file that cannot be read counts for nothing: the SDK warns of it
+            if (root is null) continue;
             foreach (var section in root.Values.OfType<Dictionary<string, object>>())
                 names.UnionWith(section.Keys);
         }

@@ -9,7 +9,7 @@ namespace Kiln.GameIds
 {
     /// JSON read into plain data: objects as dictionaries, arrays as lists, and strings,
     /// doubles, booleans and nulls. The analyzers ship alone in the compiler, with no JSON
-    /// package beside them.
+    /// package beside them. Comments and trailing commas pass, as they do in mod data files.
     sealed class JsonReader
     {
         readonly string _text;
@@ -32,9 +32,30 @@ namespace Kiln.GameIds
 
         int Skip()
         {
-            while (_at < _text.Length && char.IsWhiteSpace(_text[_at]))
+            while (_at < _text.Length)
             {
-                _at++;
+                if (char.IsWhiteSpace(_text[_at]))
+                {
+                    _at++;
+                }
+                else if (string.CompareOrdinal(_text, _at, "//", 0, 2) == 0)
+                {
+                    var end = _text.IndexOf('\n', _at);
+                    _at = end < 0 ? _text.Length : end;
+                }
+                else if (string.CompareOrdinal(_text, _at, "/*", 0, 2) == 0)
+                {
+                    var end = _text.IndexOf("*/", _at + 2, StringComparison.Ordinal);
+                    if (end < 0)
+                    {
+                        throw Error("an unclosed comment");
+                    }
+                    _at = end + 2;
+                }
+                else
+                {
+                    break;
+                }
             }
             return _at;
         }
@@ -74,13 +95,12 @@ namespace Kiln.GameIds
                 case '{':
                     _at++;
                     var obj = new Dictionary<string, object>(StringComparer.Ordinal);
-                    if (Next('}'))
-                    {
-                        return obj;
-                    }
                     do
                     {
-                        Skip();
+                        if (Next('}'))
+                        {
+                            return obj;
+                        }
                         var key = ReadString();
                         Expect(':');
                         obj[key] = Value();
@@ -90,12 +110,12 @@ namespace Kiln.GameIds
                 case '[':
                     _at++;
                     var list = new List<object>();
-                    if (Next(']'))
-                    {
-                        return list;
-                    }
                     do
                     {
+                        if (Next(']'))
+                        {
+                            return list;
+                        }
                         list.Add(Value());
                     } while (Next(','));
                     Expect(']');

@@ -282,7 +282,11 @@ public class BlockAnalyzerTests
             interface IBlockRef<T> { }
             struct BuffRef : IBlockRef<StatusBlock> { public static implicit operator BuffRef(string name) => default; }
             class N { void F() {
-            """, new() { ["/mod/blocks/statuses.json"] = "{ \"statuses\": { \"frost\": { } } }" });
+            """, new()
+            {
+                ["/mod/blocks/statuses.json"] = "{ /* cold */ \"statuses\": { \"frost\": { }, }, // the net\n \"items\": [ 1, ], }",
+                ["/mod/blocks/broken.json"] = "{ \"statuses\": { \"calm\": ",
+            });
         Assert.Equal(["KILN111 'sword' is an item, not a status"], messages);
     }
 }
