@@ -244,6 +244,8 @@ public sealed class BlockingAnalyzer : DiagnosticAnalyzer
             // Await expressions come back in document order, so the first one at or past the
             // diagnosed node ends the search; later awaits cannot have completed X yet.
             if (aw.SpanStart >= at.SpanStart) break;
+            // An await around the diagnosed node has not completed yet.
+            if (aw.Span.End > at.SpanStart) continue;
             if (aw.Expression.DescendantNodesAndSelf().OfType<IdentifierNameSyntax>()
                 .Any(id => SymbolEqualityComparer.Default.Equals(
                     model.GetSymbolInfo(id).Symbol, sym)))
@@ -255,9 +257,15 @@ public sealed class BlockingAnalyzer : DiagnosticAnalyzer
         {
             ExpressionSyntax? cond = anc is IfStatementSyntax ifs ? ifs.Condition
                                      : anc is ConditionalExpressionSyntax ce ? ce.Condition : null;
+            // The branch taken when the test fails (`else`, or the body of `if (!x.IsCompleted)`)
+            // is not exempt.
+            var failing = cond is PrefixUnaryExpressionSyntax { RawKind: (int)SyntaxKind.LogicalNotExpression }
+                ? (SyntaxNode?)(anc as IfStatementSyntax)?.Statement ?? (anc as ConditionalExpressionSyntax)?.WhenTrue
+                : (SyntaxNode?)(anc as IfStatementSyntax)?.Else ?? (anc as ConditionalExpressionSyntax)?.WhenFalse;
+            if (failing != null && failing.Span.Contains(at.Span)) cond = null;
             // The condition is matched by identifier text alone, so any IsCompleted* or Status
-            // name anywhere in an enclosing condition exempts the node, whichever object it
-            // belongs to.
+            // name anywhere in an enclosing condition exempts the node outside that branch,
+            // whichever object it belongs to.
             if (cond != null && cond.DescendantNodes().OfType<IdentifierNameSyntax>().Any(id =>
                     id.Identifier.ValueText.StartsWith("IsCompleted", StringComparison.Ordinal)
                     || id.Identifier.ValueText == "Status"))

@@ -15,9 +15,9 @@ namespace Kiln.Analyzers
         /// that lexically encloses <paramref name="node"/>; <c>null</c> when it isn't inside one.</summary>
         public static SyntaxNode EnclosingFunction(SyntaxNode node)
         {
-            // start from the parent - for a lambda start, `node` is the lambda itself, so `Ancestors()` would
+            // start from the node itself - for a lambda, `node` is the lambda, so `Ancestors()` would
             // skip the very function being asked about.
-            for (var f = node.Parent; f != null; f = f.Parent)
+            for (var f = node; f != null; f = f.Parent)
                 if (f is AnonymousFunctionExpressionSyntax
                     || f is LocalFunctionStatementSyntax
                     || f is BaseMethodDeclarationSyntax

@@ -62,6 +62,10 @@ internal sealed class ThreadClassifier
                 case LocalFunctionStatementSyntax lfs:
                     if (AfterConfigureAwaitFalse((SyntaxNode?)lfs.Body ?? lfs.ExpressionBody!, node, model, out var why2))
                         return new ThreadContext(ThreadKind.Off, why2);
+                    // Like a lambda, a local function handed on as a method group runs where it is handed.
+                    var lc = model.GetDeclaredSymbol(lfs, ct) is IMethodSymbol lm ? ClassifyMethod(lm, ct) : ThreadContext.Unknown;
+                    if (lc.Kind != ThreadKind.Unknown)
+                        return lc;
                     break;
                 case BaseMethodDeclarationSyntax bmd:
                     if (AfterConfigureAwaitFalse((SyntaxNode?)bmd.Body ?? bmd.ExpressionBody!, node, model, out var why3))
@@ -117,7 +121,7 @@ internal sealed class ThreadClassifier
 
     private ThreadContext MethodGroupUse(IMethodSymbol m, CancellationToken ct)
     {
-        if (m.ContainingType == null || m.MethodKind != MethodKind.Ordinary) return ThreadContext.Unknown;
+        if (m.ContainingType == null || m.MethodKind is not (MethodKind.Ordinary or MethodKind.LocalFunction)) return ThreadContext.Unknown;
         var best = ThreadContext.Unknown;
         foreach (var sr in m.ContainingType.DeclaringSyntaxReferences)
         {
@@ -305,9 +309,11 @@ internal sealed class ThreadClassifier
         foreach (var aw in body.DescendantNodes(n => ReferenceEquals(n, body) || n is not (AnonymousFunctionExpressionSyntax or LocalFunctionStatementSyntax))
                                .OfType<AwaitExpressionSyntax>())
         {
-            // Descendants come in document order, so the first await ending after node starts ends
-            // the scan; an await that contains node is not yet completed and does not count.
-            if (aw.Span.End > node.SpanStart) break; // only completed awaits
+            // Descendants come in document order, so the first await starting at or after node ends
+            // the scan; an await that contains node is not yet completed and does not count, but
+            // the awaits inside it before node do.
+            if (aw.SpanStart >= node.SpanStart) break; // only completed awaits
+            if (aw.Span.End > node.SpanStart) continue;
             if (IsConfigureAwaitFalse(aw.Expression, model))
             {
                 off = true;

@@ -43,6 +43,11 @@ namespace Kiln.Analyzers
                 compilation.RegisterOperationAction(ctx =>
                 {
                     var invoked = Member(ctx.Operation);
+                    // `p.X += 1` and `p.X++` run the setter too, which is checked when the getter is not.
+                    if (invoked is IMethodSymbol { AssociatedSymbol: IPropertySymbol { SetMethod: { } setter } } && !cache.RequiresTickThread(invoked)
+                        && ((ctx.Operation.Parent as ICompoundAssignmentOperation)?.Target
+                            ?? (ctx.Operation.Parent as IIncrementOrDecrementOperation)?.Target) == ctx.Operation)
+                        invoked = setter;
                     if (invoked == null || !cache.RequiresTickThread(invoked)) return;
 
                     var thread = classifier.Classify(ctx.Operation.Syntax, ctx.Operation.SemanticModel,
@@ -104,8 +109,8 @@ namespace Kiln.Analyzers
         /// of a compound `+=`) is counted as a read.</summary>
         private static bool IsWritten(IPropertyReferenceOperation p)
         {
-            // For `p.X += 1` the parent is a compound assignment, so only the getter is checked
-            // even though the setter also runs.
+            // For `p.X += 1` the parent is a compound assignment, so only the getter is named
+            // here; the tick-thread check looks at the setter as well.
             return p.Parent is ISimpleAssignmentOperation assignment && assignment.Target == p;
         }
 

@@ -125,10 +125,12 @@ namespace Kiln.GameIds
                     if (member.TrimStart('@') != name)
                         sb.Append("            [global::System.Runtime.Serialization.EnumMember(Value = ").Append(GameIdsGenerator.Lit(name)).AppendLine(")]");
                     // Without a number list, or past its end, a member takes its position; a flag
-                    // set's number is a bit position, so 3 emits 1UL << 3.
-                    var number = (ulong)(e.Numbers != null && k < e.Numbers.Count ? (long)(ulong)e.Numbers[k] : k);
+                    // set's number is a bit position, so 3 emits 1UL << 3. A negative number, such as -1
+                    // for none, stays negative.
+                    var n = e.Numbers != null && k < e.Numbers.Count ? e.Numbers[k] : k;
+                    var number = n < 0 ? ((long)n).ToString(CultureInfo.InvariantCulture) : ((ulong)n).ToString(CultureInfo.InvariantCulture);
                     sb.Append("            ").Append(member).Append(" = ");
-                    if (e.Flags) sb.Append($"1UL << {number.ToString(CultureInfo.InvariantCulture)}"); else sb.Append(number.ToString(CultureInfo.InvariantCulture));
+                    if (e.Flags) sb.Append($"1UL << {number}"); else sb.Append(number);
                     sb.AppendLine(",");
                 }
                 sb.AppendLine("        }");

@@ -42,6 +42,8 @@ public class AnalyzerTests
                     Task.Run(() => { if (IsTickThread) Chat.Broadcast("guarded"); });
                     Events.On("tick", () => Thread.Sleep(5));
                     _timer.Elapsed += (s, e) => Chat.Broadcast("timer");
+                    Task.Run(Pooled);
+                    void Pooled() { Chat.Broadcast("pooled"); Thread.Sleep(5); }
                 }
                 async Task Work()
                 {
@@ -53,8 +55,8 @@ public class AnalyzerTests
                 [Subscribe] void OnEvent() => Task.Delay(1).Wait();
             }
             """;
-        Assert.Equal("KILN101:9 KILN101:14", Report(new TickThreadAnalyzer(), source));
-        Assert.Equal("KILN105:8 KILN105:18", Report(new BlockingAnalyzer(), source));
+        Assert.Equal("KILN101:9 KILN101:11 KILN101:16", Report(new TickThreadAnalyzer(), source));
+        Assert.Equal("KILN105:8 KILN105:20", Report(new BlockingAnalyzer(), source));
     }
 
     [Fact]

@@ -15,7 +15,7 @@ public class FieldIndexTests
               { "path": "slots[1].kind", "type": "uint8" },
               { "path": "name", "type": "string", "writable": false },
               { "path": "impact.configs", "type": "ConfigList", "kind": "configs" },
-              { "path": "kind", "type": "Game::Kind", "enum": [ "Melee", "Ranged" ] },
+              { "path": "kind", "type": "Game::Kind", "enum": [ "Melee", "Ranged" ], "enumNumbers": [ -1, 1 ] },
               { "path": "tags", "type": "Bitmask<Game::Tag>", "kind": "flags", "enum": [ "Hot", "Cold" ], "enumNumbers": [ 0, 5 ] }
             ],
             "templates": [ { "path": "Health.max", "type": "sint32" } ]

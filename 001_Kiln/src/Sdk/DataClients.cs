@@ -169,7 +169,7 @@ internal static class DataClients {
         try {
             using var document = JsonDocument.Parse(File.ReadAllText(file), Options);
             return of(document.RootElement);
-        } catch (Exception e) when (e is IOException or JsonException) {
+        } catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException) {
             log?.Invoke($"cannot read {file}: {e.Message}");
             return null;
         }
