@@ -65,17 +65,17 @@ public sealed class BlockingAnalyzer : DiagnosticAnalyzer
         // `await X; ... X.Result`, or a read guarded by a completion check: X is
         // already completed here.
         if (receiver != null && AwaitedBefore(receiver, node, ctx.Operation.SemanticModel)) return;
-        var inner = classifier.Classify(node, ctx.Operation.SemanticModel, ctx.CancellationToken);
+        var thread = classifier.Classify(node, ctx.Operation.SemanticModel, ctx.CancellationToken);
         // Blocking is only reported on the tick, game or main thread; other thread kinds and
         // unknown contexts are ignored.
-        if (inner.Kind is not (ThreadKind.Tick or ThreadKind.Game or ThreadKind.Main)) return;
+        if (thread.Kind is not (ThreadKind.Tick or ThreadKind.Game or ThreadKind.Main)) return;
         // The fix key is attached only where an await can be written: inside an async
         // function and outside lock, unsafe and query expressions.
         var props = ImmutableDictionary<string, string>.Empty;
         // Without the key the diagnostic still reports but the fix is not offered.
         if (fix != null && CanAwaitHere(node)) props = props.Add(FixKey, fix);
         ctx.ReportDiagnostic(Diagnostic.Create(Descriptors.BlockingCall,
-            node.GetLocation(), props, name, inner.Where));
+            node.GetLocation(), props, name, thread.Where));
     }
 
     /// <summary>The blocking member if <paramref name="op"/> is one, else null. The

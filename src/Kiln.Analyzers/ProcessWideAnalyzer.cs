@@ -137,10 +137,10 @@ public sealed class ProcessWideAnalyzer : DiagnosticAnalyzer
         var invocation = (IInvocationOperation)ctx.Operation;
         var method = invocation.TargetMethod;
         var own = ctx.Compilation.Assembly;
-        var holder = method.ContainingType?.OriginalDefinition;
-        var ns = holder?.ContainingNamespace?.ToDisplayString();
+        var type = method.ContainingType?.OriginalDefinition;
+        var ns = type?.ContainingNamespace?.ToDisplayString();
 
-        if (ns == "System.Runtime.InteropServices" && holder!.Name == "GCHandle" && method.Name == "Alloc")
+        if (ns == "System.Runtime.InteropServices" && type!.Name == "GCHandle" && method.Name == "Alloc")
         {
             // A weak handle roots nothing.
             if (invocation.Arguments.Length > 1
@@ -154,7 +154,7 @@ public sealed class ProcessWideAnalyzer : DiagnosticAnalyzer
             return;
         }
 
-        if (ns == "System.ComponentModel" && holder!.Name == "TypeDescriptor" && method.Name is "AddAttributes" or "AddProvider" or "AddProviderTransparent")
+        if (ns == "System.ComponentModel" && type!.Name == "TypeDescriptor" && method.Name is "AddAttributes" or "AddProvider" or "AddProviderTransparent")
         {
             // Either remove method found anywhere in the type suppresses all three registration
             // calls.
@@ -164,19 +164,19 @@ public sealed class ProcessWideAnalyzer : DiagnosticAnalyzer
             return;
         }
 
-        if (ns == "System" && holder!.Name is "AppContext" or "AppDomain" && method.Name == "SetData")
+        if (ns == "System" && type!.Name is "AppContext" or "AppDomain" && method.Name == "SetData")
         {
             // Only the two-argument form carries a value; the value is argument 1.
             if (invocation.Arguments.Length < 2) return;
             if (!IsModOwned(invocation.Arguments[1].Value, own, out var what)) return;
             ctx.ReportDiagnostic(Diagnostic.Create(Descriptors.ProcessWideCache, invocation.Syntax.GetLocation(),
-                what + " is stored with " + holder.Name + ".SetData, process-wide: it keeps this mod's load context alive after unload; " +
+                what + " is stored with " + type.Name + ".SetData, process-wide: it keeps this mod's load context alive after unload; " +
                 "set it back to null in OnUnload"));
             return;
         }
 
         // A mod-owned value added to a collection held by another assembly's static member.
-        if (CollectionAdds.Contains(method.Name) && StaticMember(Unwrap(invocation.Instance)) is { } holder2 && IsExternalStatic(holder2, own))
+        if (CollectionAdds.Contains(method.Name) && StaticMember(Unwrap(invocation.Instance)) is { } holder && IsExternalStatic(holder, own))
         {
             // Only the first mod-owned argument is reported, so one call gives at most one
             // diagnostic.
@@ -184,8 +184,8 @@ public sealed class ProcessWideAnalyzer : DiagnosticAnalyzer
                 if (IsModOwned(argument.Value, own, out var what))
                 {
                     ctx.ReportDiagnostic(Diagnostic.Create(Descriptors.ProcessWideCache, invocation.Syntax.GetLocation(),
-                        what + " is added to '" + holder2.ContainingType.Name + "." + holder2.Name + "', static state of " +
-                        holder2.ContainingAssembly.Name + ": it keeps this mod's load context alive after unload; remove it in OnUnload"));
+                        what + " is added to '" + holder.ContainingType.Name + "." + holder.Name + "', static state of " +
+                        holder.ContainingAssembly.Name + ": it keeps this mod's load context alive after unload; remove it in OnUnload"));
                     return;
                 }
         }

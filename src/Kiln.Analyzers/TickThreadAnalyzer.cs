@@ -8,7 +8,7 @@ using Microsoft.CodeAnalysis.Operations;
 namespace Kiln.Analyzers
 {
     /// <summary>
-    /// rule 2(a): a member marked <c>[RequiresTickThread]</c> is used from code not running on the tick
+    /// a member marked <c>[TickThreadOnly]</c> is used from code not running on the tick
     /// thread.
     ///
     /// <para>started from each use of a requiring member, so the diagnostic lands on the use itself.</para>
@@ -38,7 +38,7 @@ namespace Kiln.Analyzers
                 var cache = new KilnApis.Cache();
                 var classifier = new ThreadClassifier(compilation.Compilation);
 
-                // any direct use of a member marked `[RequiresTickThread]` - a call, a constructor, a
+                // any direct use of a member marked `[TickThreadOnly]` - a call, a constructor, a
                 // property read or write, an event add or remove - is checked where it's written.
                 compilation.RegisterOperationAction(ctx =>
                 {
@@ -73,7 +73,7 @@ namespace Kiln.Analyzers
             });
         }
 
-        /// <summary>the member named by the operation a rule-2(a) use can be - an invocation's target, a
+        /// <summary>the member named by the operation a use can be - an invocation's target, a
         /// constructor, the add/remove accessor an event assignment calls, or a property accessor.</summary>
         internal static ISymbol Member(IOperation op)
         {

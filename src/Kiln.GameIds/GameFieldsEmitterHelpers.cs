@@ -48,10 +48,10 @@ namespace Kiln.GameIds
             sb.AppendLine("        }");
         }
 
-        private string ConfigValueType(List<ConfigRow> ids)
+        private string ConfigValueType(List<ConfigRow> configs)
         {
             // A config with no kind is treated as a number, which maps to double.
-            var types = ids.Select(c => ValueType(c.Kind ?? "number", c.Type, c.EnumNames)).Distinct(StringComparer.Ordinal).ToList();
+            var types = configs.Select(c => ValueType(c.Kind ?? "number", c.Type, c.EnumNames)).Distinct(StringComparer.Ordinal).ToList();
             if (types.Count == 1) return types[0];
             // Mixed numeric kinds all fit in double, such as byte with float; a mix with any other
             // type falls back to JSON.
@@ -115,11 +115,11 @@ namespace Kiln.GameIds
                 var wide = e.Flags || (e.Numbers != null && e.Numbers.Any(n => n > int.MaxValue));
                 sb.Append("        public enum ").Append(e.Ident).AppendLine(wide ? " : ulong" : "");
                 sb.AppendLine("        {");
-                var caseds = new HashSet<string>(StringComparer.Ordinal);
+                var used = new HashSet<string>(StringComparer.Ordinal);
                 for (int k = 0; k < e.Names.Count; k++)
                 {
                     var name = e.Names[k];
-                    var member = Unique(caseds, GameIdsGenerator.Ident(name));
+                    var member = Unique(used, GameIdsGenerator.Ident(name));
                     // When the identifier differs from the catalog name (escaped, suffixed or
                     // changed by Ident), EnumMember keeps the original name for serialization.
                     if (member.TrimStart('@') != name)
@@ -159,14 +159,14 @@ namespace Kiln.GameIds
             // The first occurrence of a type wins; later rows naming the same type are ignored
             // even if their members differ.
             if (type == null || names == null || names.Count == 0 || _enums.ContainsKey(type)) return;
-            var bit = kind == "flags";
-            if (bit)
+            var flags = kind == "flags";
+            if (flags)
             {
                 // 64 members need bits 0 to 63, all that fits in ulong; any more, or a bit of 64
                 // or above, would overflow the shift.
                 if (names.Count > 64 || numbers != null && numbers.Any(n => n >= 64)) return;
             }
-            _enums[type] = new EnumDef(type, bit, names, numbers);
+            _enums[type] = new EnumDef(type, flags, names, numbers);
         }
 
         /// <summary>An enum or flag set to emit.</summary>

@@ -184,14 +184,14 @@ internal static class DataClients {
             return null;
         }
         string best = null;
-        foreach (var namespaces in root.EnumerateObject()) {
-            if (namespaces.Value.ValueKind != JsonValueKind.Object) {
+        foreach (var section in root.EnumerateObject()) {
+            if (section.Value.ValueKind != JsonValueKind.Object) {
                 continue;
             }
-            foreach (var block in namespaces.Value.EnumerateObject()) {
+            foreach (var block in section.Value.EnumerateObject()) {
                 // A block's section is the top-level key of the file, so unknown keys count as
                 // demanding nothing of their own.
-                if ((best = Max(best, OfBlock(namespaces.Name, block.Value))) == Mod) {
+                if ((best = Max(best, OfBlock(section.Name, block.Value))) == Mod) {
                     return Mod;
                 }
             }
