@@ -59,7 +59,7 @@ public sealed class AsyncVoidAnalyzer : DiagnosticAnalyzer
     var del=(ctx.Operation.Parent as IDelegateCreationOperation)?.Type?.ToDisplayString(SymbolDisplayFormat.CSharpShortErrorMessageFormat)??"a void delegate";
     // Points at the `async` keyword when there is one; otherwise the whole anonymous function is
     // marked.
-    var loc=(ctx.Operation.Syntax as AnonymousFunctionExpressionSyntax)?.AsyncKeyword is{Span.Length:>0}?((AnonymousFunctionExpressionSyntax)ctx.Operation.Syntax).AsyncKeyword.GetLocation():ctx.Operation.Syntax.GetLocation();
+    var loc=ctx.Operation.Syntax is AnonymousFunctionExpressionSyntax{AsyncKeyword.Span.Length:>0}anonymous?anonymous.AsyncKeyword.GetLocation():ctx.Operation.Syntax.GetLocation();
     ctx.ReportDiagnostic(Diagnostic.Create(Descriptors.AsyncVoid,loc,"async lambda converted to '"+del+"', which returns void: nothing can await it, and an exception thrown after it leaves the tick thread takes the server down; use an overload that takes a Func<Task>, or call an async Task method from a synchronous handler"));
   }
   // `m` overrides `OnLoad` or `OnUnload` of the type `Mod` in the `Kiln` namespace.
@@ -91,7 +91,7 @@ public sealed class AsyncVoidAnalyzer : DiagnosticAnalyzer
         ExpressionSyntax g=ma!=null&&ma.Name==n?ma:n;
         // Only a reference that is itself the invoked expression is a plain call. Something like
         // `Foo()` inside `Run(Foo())` passes an argument, not the method.
-        if(g.Parent is InvocationExpressionSyntax in2&&in2.Expression==g)continue;
+        if(g.Parent is InvocationExpressionSyntax invocation&&invocation.Expression==g)continue;
         // Checks the original definition because a reference to a generic method resolves to a
         // constructed symbol. A method group passed to an overloaded call binds only as a
         // candidate, so candidate symbols count as uses too.

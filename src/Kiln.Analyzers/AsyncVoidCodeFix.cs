@@ -28,7 +28,7 @@ public sealed class AsyncVoidCodeFix : CodeFixProvider
         var diagnostic = context.Diagnostics.First();
         // Only diagnostics the analyzer marked "task" get this fix; any other value, or no
         // property, leaves the code untouched.
-        if (!diagnostic.Properties.TryGetValue("fix", out var kind) || kind != "task")
+        if (!diagnostic.Properties.TryGetValue(AsyncVoidAnalyzer.FixKey, out var kind) || kind != "task")
             return; // awaiting context: the shapes have no mechanical fix
 
         var root = await context.Document.GetSyntaxRootAsync(context.CancellationToken).ConfigureAwait(false);

@@ -72,8 +72,7 @@ public sealed partial class ModProjectAnalyzer : DiagnosticAnalyzer
             // Names inside using directives are skipped, so importing a namespace alone is never
             // reported.
             if (name.Ancestors().Any(a => a is UsingDirectiveSyntax)) continue;
-            var info = ctx.SemanticModel.GetSymbolInfo(name, ctx.CancellationToken);
-            var symbol = info.Symbol;
+            var symbol = ctx.SemanticModel.GetSymbolInfo(name, ctx.CancellationToken).Symbol;
             if (symbol is null or INamespaceSymbol) continue;
             var service = KilnApis.ServiceOf(symbol.ContainingAssembly);
             if (service is null || declared.Contains(service) || !reported.Add(service)) continue;

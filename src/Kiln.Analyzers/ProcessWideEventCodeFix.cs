@@ -29,7 +29,7 @@ public sealed class ProcessWideEventCodeFix : CodeFixProvider
     {
         var diagnostic = context.Diagnostics.First();
         // Only subscriptions the analyzer marked "unsubscribe" are handled.
-        if (!diagnostic.Properties.TryGetValue("fix", out var kind) || kind != "unsubscribe")
+        if (!diagnostic.Properties.TryGetValue(ProcessWideAnalyzer.FixKey, out var kind) || kind != "unsubscribe")
             return;
 
         var root = await context.Document.GetSyntaxRootAsync(context.CancellationToken).ConfigureAwait(false);

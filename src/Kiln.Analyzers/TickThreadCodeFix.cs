@@ -34,7 +34,7 @@ public sealed class TickThreadCodeFix : CodeFixProvider
         // The scheduler text is pasted into source as an expression, so it must parse as one;
         // ParseExpression with consumeFullText keeps trailing garbage in the tree rather than
         // dropping it.
-        if (!diagnostic.Properties.TryGetValue("scheduler", out var scheduler) || scheduler is null)
+        if (!diagnostic.Properties.TryGetValue(TickThreadAnalyzer.SchedulerKey, out var scheduler) || scheduler is null)
             return;
 
         var root = await context.Document.GetSyntaxRootAsync(context.CancellationToken).ConfigureAwait(false);

@@ -129,18 +129,17 @@ namespace Kiln.GameIds
                     {
                         continue;
                     }
-                    object pathObj, typeObj;
                     // An entry with no string path is skipped, since a trie can't place it.
-                    if (!o.TryGetValue("path", out pathObj) || !(pathObj is string))
+                    if (!o.TryGetValue("path", out object pathObj) || !(pathObj is string path))
                     {
                         continue;
                     }
                     string kind = o.TryGetValue("kind", out object k) ? k as string : null;
                     // Writable unless the attribute is the boolean false. A missing value or a
                     // non-boolean one counts as writable.
-                    bool writable = !o.TryGetValue("writable", out object wObj) || !(wObj is bool && (bool)wObj == false);
-                    string type = o.TryGetValue("type", out typeObj) ? typeObj as string ?? "" : "";
-                    rows.Add(new FieldRow((string)pathObj, type, kind, writable,
+                    bool writable = !o.TryGetValue("writable", out object wObj) || !(wObj is false);
+                    string type = o.TryGetValue("type", out object typeObj) ? typeObj as string ?? "" : "";
+                    rows.Add(new FieldRow(path, type, kind, writable,
                                           Strings(o, "enum"), Numbers(o, "enumNumbers")));
                 }
                 result.Fields[kv.Key] = rows;
@@ -151,30 +150,22 @@ namespace Kiln.GameIds
             {
                 foreach (var e in configSection)
                 {
-                    object id;
-                    if (!e.TryGetValue("id", out id) || !(id is string))
+                    if (!e.TryGetValue("id", out object idObj) || !(idObj is string id))
                     {
                         continue;
                     }
-                    bool shared;
-                    {
-                        object v;
-                        // Shared only when the value is the boolean true.
-                        shared = e.TryGetValue("shared", out v) && v is bool && (bool)v;
-                    }
+                    // Shared only when the value is the boolean true.
+                    bool shared = e.TryGetValue("shared", out object v) && v is true;
                     List<string> names = Strings(e, "names") ?? new List<string>();
-                    {
-                        object name;
-                        result.Configs.Add(new ConfigRow(
-                            (string)id,
-                            e.TryGetValue("name", out name) ? name as string : null,
-                            names,
-                            shared,
-                            e.TryGetValue("type", out object type) ? type as string : null,
-                            e.TryGetValue("kind", out object kind) ? kind as string : null,
-                            Strings(e, "enum"),
-                            Numbers(e, "enumNumbers")));
-                    }
+                    result.Configs.Add(new ConfigRow(
+                        id,
+                        e.TryGetValue("name", out object name) ? name as string : null,
+                        names,
+                        shared,
+                        e.TryGetValue("type", out object type) ? type as string : null,
+                        e.TryGetValue("kind", out object kind) ? kind as string : null,
+                        Strings(e, "enum"),
+                        Numbers(e, "enumNumbers")));
                 }
             }
             return result;
@@ -272,12 +263,11 @@ namespace Kiln.GameIds
                         continue;
                     }
 
-                    FieldNode element;
                     // All indices of a node share one element child, so "a[0].x" and "a[1].y" both
                     // hang off the same "[]" node.
-                    if ((element = node.Element) == null)
+                    if (node.Element == null)
                     {
-                        node.Element = element = new FieldNode("[]");
+                        node.Element = new FieldNode("[]");
                     }
                     int fixedIndex;
                     if (int.TryParse(token.Text, out fixedIndex))
@@ -288,11 +278,10 @@ namespace Kiln.GameIds
                     }
                     node = node.Element;
                 }
-                FieldRow existing;
                 // When rows share a path, the first row's record is kept.
-                if ((existing = node.Row) == null)
+                if (node.Row == null)
                 {
-                    node.Row = existing = row;
+                    node.Row = row;
                 }
             }
             return root;
@@ -383,7 +372,7 @@ namespace Kiln.GameIds
 
         public PathVerdict Verdict { get; }
 
-        /// The response's `what` field.
+        /// What is wrong with the path, as the diagnostic says it.
         public string What { get; }
 
         /// The path's nearest spelling, if any is close enough to offer.

@@ -405,7 +405,7 @@ public sealed class KilnGameTypes : Microsoft.Build.Utilities.Task
             }
             // A repeated name in the same row overwrites the earlier signature.
             entry.Fields[cell[..at]] = cell[(colon + 1)..];
-            if (cell[(at + 1)..colon].SequenceEqual("method"))
+            if (cell[(at + 1)..colon] == "method")
               table.Methods.Add((cells[1], cell[..at]));
           }
           // A get_Values member returning Span<T> gives the entry its
